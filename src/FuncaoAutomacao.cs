@@ -1280,6 +1280,7 @@ namespace QUAVIREX.NFSe.Business
                     if (oParam.impressaoAutomatica)
                     {
                         oRelatorioNFSe.Imprimir(rNFS);
+                        oRelatorioNFSe.Dispose();
                     }
                     if (oParam.geraPdfAutomatico)
                     {
@@ -1312,6 +1313,7 @@ namespace QUAVIREX.NFSe.Business
                     if (oParam.impressaoAutomatica)
                     {
                         oRelatorioNFSe.Imprimir(rNFS);
+                        oRelatorioNFSe.Dispose();
                     }
                     if (oParam.geraPdfAutomatico)
                     {

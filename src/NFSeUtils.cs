@@ -179,6 +179,8 @@ namespace QUAVIREX.NFSe.Business
             
             if (File.Exists(arquivo))
             {
+                if (SUri == "LoteRps" && File.ReadAllText(arquivo).Contains("<EnviarLoteRpsEnvio"))
+                    typeObjeto = typeof(EnviarLoteRpsEnvio);
                 conteudoXML = NFSeServicos.GetXML(NFSeServicos.CarregaXML_HD(arquivo, typeObjeto));               
 
                 AssinaturaDigital assDigital = new AssinaturaDigital();

@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Builds the service, the stand-ins and the tests, then runs every test under Mono (WinForms
+# tests need a display: xvfb-run). Needs what stubs/setup.sh starts.
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build -v q -nologo Tests.csproj
+cd bin/Debug/net48
+MONO_IOMAP=all xvfb-run -a mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe Tests.dll -xml resultado.xml || status=$?
+python3 -c "import xml.etree.ElementTree as t; a=t.parse('resultado.xml').getroot().find('assembly'); print(a.get('passed')+' passed, '+a.get('failed')+' failed')"
+exit ${status:-0}
