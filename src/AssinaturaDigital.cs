@@ -11,6 +11,22 @@ namespace QUAVIREX.NFSe.Business
 {
     public class AssinaturaDigital
     {
+        /// <summary>
+        /// Finds the referenced element by its Id attribute even when the value is not an XML
+        /// name (the lot's Id is the CNPJ followed by the lot number).
+        /// </summary>
+        public class SignedXmlPorId : SignedXml
+        {
+            public SignedXmlPorId(XmlDocument doc) : base(doc)
+            {
+            }
+
+            public override XmlElement GetIdElement(XmlDocument doc, string id)
+            {
+                return (XmlElement)doc.SelectSingleNode("//*[@Id='" + id + "']");
+            }
+        }
+
         public const int ElementoNaoEncontrado = 1;
         public const int ElementoRepetido = 2;
         public const int CertificadoSemChavePrivada = 3;
@@ -42,7 +58,7 @@ namespace QUAVIREX.NFSe.Business
             try
             {
                 XmlElement elemento = (XmlElement)elementos[0];
-                SignedXml signedXml = new SignedXml(doc);
+                SignedXml signedXml = new SignedXmlPorId(doc);
                 signedXml.SigningKey = certificado.PrivateKey;
                 signedXml.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
                 signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;

@@ -18,10 +18,6 @@ namespace QUAVIREX.NFSe.Business
         {
             // Create validating reader
             XmlValidatingReader vr = new XmlValidatingReader(new XmlTextReader(new StreamReader(_xml)));
-            // With no resolver set, no external DTDs or entities referenced by the document are
-            // fetched.
-            vr.XmlResolver = null;
-
             try
             {
                 XmlSchemaCollection sc = new XmlSchemaCollection();

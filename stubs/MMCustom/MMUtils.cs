@@ -12,7 +12,7 @@ namespace MMCustom
     {
         private static void Registra(string chamada, params object[] argumentos)
         {
-            File.AppendAllText(AppDomain.CurrentDomain.BaseDirectory + "MMCustom.txt",
+            File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MMCustom.txt"),
                 chamada + "(" + string.Join(", ", argumentos) + ")" + Environment.NewLine);
         }
 

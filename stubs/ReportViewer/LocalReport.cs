@@ -48,19 +48,13 @@ namespace Microsoft.Reporting.WinForms
                 objetos.Add("<< /Length " + win.GetByteCount(texto) + " >>\nstream\n" + texto + "\nendstream");
             }
             objetos[1] = "<< /Type /Pages /Kids [" + kids + "] /Count " + (objetos.Count - 3) / 2 + " >>";
-            StringBuilder pdf = new StringBuilder("%PDF-1.4\n");
-            List<int> posicoes = new List<int>();
+            string pdf = "%PDF-1.4\n", xref = "xref\n0 " + (objetos.Count + 1) + "\n0000000000 65535 f \n";
             for (int i = 0; i < objetos.Count; i++)
             {
-                posicoes.Add(win.GetByteCount(pdf.ToString()));
-                pdf.Append(i + 1).Append(" 0 obj\n").Append(objetos[i]).Append("\nendobj\n");
+                xref += win.GetByteCount(pdf).ToString("D10") + " 00000 n \n";
+                pdf += (i + 1) + " 0 obj\n" + objetos[i] + "\nendobj\n";
             }
-            int xref = win.GetByteCount(pdf.ToString());
-            pdf.Append("xref\n0 ").Append(objetos.Count + 1).Append("\n0000000000 65535 f \n");
-            foreach (int p in posicoes)
-                pdf.Append(p.ToString("D10")).Append(" 00000 n \n");
-            pdf.Append("trailer\n<< /Size ").Append(objetos.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
-            return win.GetBytes(pdf.ToString());
+            return win.GetBytes(pdf + xref + "trailer\n<< /Size " + (objetos.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + win.GetByteCount(pdf) + "\n%%EOF\n");
         }
 
         // EMF pages in MM_TEXT units (pixels of a 96 dpi reference device): EMR_HEADER, one
@@ -105,9 +99,11 @@ namespace Microsoft.Reporting.WinForms
             return (int)(pt * 96 / 72);
         }
 
+        // Sizes missing from deviceInfo give a letter page without margins.
         private static double Medida(string deviceInfo, string elemento)
         {
-            return Pt(Regex.Match(deviceInfo, "<" + elemento + ">([^<]*)<").Groups[1].Value);
+            Match m = Regex.Match(deviceInfo, "<" + elemento + ">([^<]*)<");
+            return Pt(m.Success ? m.Groups[1].Value : elemento == "PageWidth" ? "8.5in" : elemento == "PageHeight" ? "11in" : "");
         }
 
         // An RDL size ("2.5in", "1cm", "10mm", "12pt", "1pc") in points; "" or null gives 0.
@@ -152,12 +148,14 @@ namespace Microsoft.Reporting.WinForms
             return paginas;
         }
 
+        // A gap of more than one and a half lines between Tops becomes an empty line.
         private IEnumerable<string> Linhas()
         {
             XElement rdl = XDocument.Parse(File.ReadAllText(ReportPath)).Root;
             XNamespace ns = rdl.Name.Namespace;
             string primeiro = (string)rdl.Descendants(ns + "DataSet").Select(d => d.Attribute("Name")).FirstOrDefault();
-            return rdl.Descendants(ns + "Textbox")
+            double anterior = double.MaxValue;
+            foreach (var linha in rdl.Descendants(ns + "Textbox")
                 .Select(t => new
                 {
                     Top = Math.Round(t.AncestorsAndSelf().Sum(e => Pt((string)e.Element(ns + "Top"))), 2),
@@ -165,8 +163,13 @@ namespace Microsoft.Reporting.WinForms
                     Texto = string.Concat(t.Descendants(ns + "Value").Select(v => Valor(rdl, v.Value,
                         t.Ancestors().Select(a => (string)a.Element(ns + "DataSetName")).FirstOrDefault(d => d != null) ?? primeiro)))
                 })
-                .GroupBy(t => t.Top).OrderBy(g => g.Key)
-                .Select(g => string.Join(" ", g.OrderBy(t => t.Left).Select(t => t.Texto)));
+                .GroupBy(t => t.Top).OrderBy(g => g.Key))
+            {
+                if (linha.Key - anterior > 1.5 * Entrelinha)
+                    yield return "";
+                anterior = linha.Key;
+                yield return string.Join(" ", linha.OrderBy(t => t.Left).Select(t => t.Texto));
+            }
         }
 
         // Literal text, =Parameters!X.Value, =Fields!F.Value or =First(Fields!F.Value, "DataSet");
