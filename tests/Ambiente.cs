@@ -16,6 +16,7 @@ using QUAVIREX.NFSe.ORMAP;
 using QUAVIREX.NFSe.SchemasXML;
 using QUAVIREX.NFSe.Stubs;
 using Xunit;
+using Nota = QUAVIREX.NFSe.ORMAP.NFSe;
 
 namespace QUAVIREX.NFSe.Tests
 {
@@ -78,6 +79,19 @@ namespace QUAVIREX.NFSe.Tests
             string nome = "RPS" + rps.InfRps.IdentificacaoRps.Numero.PadLeft(15, '0') + rps.InfRps.IdentificacaoRps.Serie.PadLeft(5, '0') + ".xml";
             NFSeServicos.SalvaXML(Param.pastaEntrada + nome, rps);
             return nome;
+        }
+
+        /// <summary>One RPS through a whole pass of the service; returns the newest note.</summary>
+        protected Nota EmiteNota()
+        {
+            EscreveRps();
+            Funcao.DoOnLoop(false, "NFSe.log");
+            return Notas().Cast<Nota>().OrderBy(n => n.numeroNFSe).Last();
+        }
+
+        protected Nota Acha(Nota nota)
+        {
+            return (Nota)NFSeDAL.Instance.Find(nota.numeroNFSe + "|" + Param.empresa, Env);
         }
 
         protected ArrayList Lotes()

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft's ReportViewer (Microsoft.Reporting.WinForms), with only what RelatorioNFSe calls.
 // Render fills the textboxes of the RDLC at ReportPath and lays their values out as text lines
-// (same Top on one line, ordered by Left), written as a plain PDF or as one EMF per page.
+// (same Top on one line, ordered by Left, two spaces apart), written as a plain PDF or as one EMF per page.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -168,7 +168,7 @@ namespace Microsoft.Reporting.WinForms
                 if (linha.Key - anterior > 1.5 * Entrelinha)
                     yield return "";
                 anterior = linha.Key;
-                yield return string.Join(" ", linha.OrderBy(t => t.Left).Select(t => t.Texto));
+                yield return string.Join("  ", linha.OrderBy(t => t.Left).Select(t => t.Texto));
             }
         }
 
