@@ -26,4 +26,5 @@ if ! certmgr -list -c My | grep -q "NFSe Teste QUAVIREX"; then
   rm -r $d
 fi
 pgrep -x cupsd >/dev/null || /usr/sbin/cupsd
+for i in $(seq 40); do lpstat -r >/dev/null 2>&1 && break; sleep 0.25; done
 lpstat -v PDF >/dev/null 2>&1 || lpadmin -p PDF -v cups-pdf:/ -E -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd 2>/dev/null
