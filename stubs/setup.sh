@@ -14,7 +14,13 @@ for db in nfse nfse_teste; do
     PGPASSWORD=nfse psql -q -h 127.0.0.1 -U nfse -d $db -f src/schema.sql
   fi
 done
-if ! certmgr -list -c My | grep -q "NFSe Teste QUAVIREX"; then
+# Mono's store fails to find the private key of a few keys (about 1 in 30): make another one then.
+tem_chave() {
+  csharp -e 'var s = new System.Security.Cryptography.X509Certificates.X509Store("My"); s.Open(0);
+    foreach (var c in s.Certificates) if (c.Subject.Contains("NFSe Teste QUAVIREX") && c.HasPrivateKey) print("sim");' | grep -q sim
+}
+for tentativa in 1 2 3 4 5; do
+  tem_chave && break
   d=$(mktemp -d)
   openssl req -x509 -newkey rsa:2048 -nodes -keyout $d/key.pem -out $d/cert.pem -days 3650 \
     -subj "/CN=NFSe Teste QUAVIREX/O=Empresa Teste" 2>/dev/null
@@ -24,7 +30,8 @@ if ! certmgr -list -c My | grep -q "NFSe Teste QUAVIREX"; then
   certmgr -add -c My $d/cert.cer >/dev/null
   certmgr -importKey -c -p teste My $d/cert.pfx >/dev/null
   rm -r $d
-fi
+done
+tem_chave
 pgrep -x cupsd >/dev/null || /usr/sbin/cupsd
 for i in $(seq 40); do lpstat -r >/dev/null 2>&1 && break; sleep 0.25; done
 lpstat -v PDF >/dev/null 2>&1 || lpadmin -p PDF -v cups-pdf:/ -E -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd 2>/dev/null
