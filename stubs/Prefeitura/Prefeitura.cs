@@ -4,12 +4,11 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using System.Xml.Serialization;
+using QUAVIREX.NFSe.Business;
 using QUAVIREX.NFSe.SchemasXML;
 
 namespace QUAVIREX.NFSe.Stubs
@@ -99,7 +98,7 @@ namespace QUAVIREX.NFSe.Stubs
                 {
                     r = Falha(op, Lista("E160", "Arquivo em desacordo com o XML Schema: " + (ex.InnerException ?? ex).Message, "Envie o XML conforme o schema ABRASF 1.00."));
                 }
-                resposta = Xml(r);
+                resposta = NFSeServicos.GetXML(r);
             }
             catch (Exception ex)
             {
@@ -137,13 +136,13 @@ namespace QUAVIREX.NFSe.Stubs
         {
             switch (op)
             {
-                case "RecepcionarLoteRps": return RecepcionarLoteRps(Le<EnviarLoteRpsEnvio>(xml));
-                case "GerarNfse": return GerarNfse(Le<GerarNfseEnvio>(xml));
-                case "ConsultarSituacaoLoteRps": return ConsultarSituacaoLoteRps(Le<ConsultarSituacaoLoteRpsEnvio>(xml));
-                case "ConsultarLoteRps": return ConsultarLoteRps(Le<ConsultarLoteRpsEnvio>(xml));
-                case "ConsultarNfsePorRps": return ConsultarNfsePorRps(Le<ConsultarNfseRpsEnvio>(xml));
-                case "ConsultarNfse": return ConsultarNfse(Le<ConsultarNfseEnvio>(xml));
-                case "CancelarNfse": return CancelarNfse(Le<CancelarNfseEnvio>(xml));
+                case "RecepcionarLoteRps": return RecepcionarLoteRps((EnviarLoteRpsEnvio)NFSeServicos.CarregaXML_STR(xml, typeof(EnviarLoteRpsEnvio)));
+                case "GerarNfse": return GerarNfse((GerarNfseEnvio)NFSeServicos.CarregaXML_STR(xml, typeof(GerarNfseEnvio)));
+                case "ConsultarSituacaoLoteRps": return ConsultarSituacaoLoteRps((ConsultarSituacaoLoteRpsEnvio)NFSeServicos.CarregaXML_STR(xml, typeof(ConsultarSituacaoLoteRpsEnvio)));
+                case "ConsultarLoteRps": return ConsultarLoteRps((ConsultarLoteRpsEnvio)NFSeServicos.CarregaXML_STR(xml, typeof(ConsultarLoteRpsEnvio)));
+                case "ConsultarNfsePorRps": return ConsultarNfsePorRps((ConsultarNfseRpsEnvio)NFSeServicos.CarregaXML_STR(xml, typeof(ConsultarNfseRpsEnvio)));
+                case "ConsultarNfse": return ConsultarNfse((ConsultarNfseEnvio)NFSeServicos.CarregaXML_STR(xml, typeof(ConsultarNfseEnvio)));
+                case "CancelarNfse": return CancelarNfse((CancelarNfseEnvio)NFSeServicos.CarregaXML_STR(xml, typeof(CancelarNfseEnvio)));
             }
             throw new NotSupportedException();
         }
@@ -363,21 +362,6 @@ namespace QUAVIREX.NFSe.Stubs
             const string ufs = "11RO12AC13AM14RR15PA16AP17TO21MA22PI23CE24RN25PB26PE27AL28SE29BA31MG32ES33RJ35SP41PR42SC43RS50MS51MT52GO53DF";
             int i = ufs.IndexOf((municipio / 100000).ToString());
             return i < 0 ? null : ufs.Substring(i + 2, 2);
-        }
-
-        static T Le<T>(string xml)
-        {
-            return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
-        }
-
-        // Same serialization as NFSeServicos.GetXML: ABRASF namespace as default, UTF-8, no BOM.
-        static string Xml(object o)
-        {
-            XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
-            ns.Add("", "http://www.abrasf.org.br/nfse.xsd");
-            MemoryStream ms = new MemoryStream();
-            new XmlSerializer(o.GetType()).Serialize(new XmlTextWriter(ms, new UTF8Encoding(false)), o, ns);
-            return new UTF8Encoding(false).GetString(ms.ToArray());
         }
     }
 }
