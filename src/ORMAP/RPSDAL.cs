@@ -78,7 +78,8 @@ namespace QUAVIREX.NFSe.ORMAP
         protected override string GetInsertStatement()
         {
             return @"INSERT INTO RPS (NumeroRPS, SerieRPS, Empresa, NumeroLote, ErrosValidacaoXML, CodigoSituacao, XmlRPS)
-                VALUES (@NumeroRPS, @SerieRPS, @Empresa, @NumeroLote, @ErrosValidacaoXML, @CodigoSituacao, @XmlRPS)";
+                VALUES (@NumeroRPS, @SerieRPS, @Empresa, @NumeroLote, @ErrosValidacaoXML, @CodigoSituacao, @XmlRPS)
+                RETURNING *";
         }
 
         protected override string GetUpdateStatement()

@@ -95,8 +95,8 @@ namespace QUAVIREX.Lince
         }
 
         // Inserts a new object, or updates a recorded one that changed since it was loaded or saved.
-        // An insert ending in RETURNING * fills the object from the returned row; any other is
-        // re-read by key, so values made by the database come back.
+        // An insert ending in RETURNING * fills the object from the returned row, so values made by
+        // the database come back.
         internal void Save(BusinessObject bo, ClientEnvironment env)
         {
             if (bo.isRecorded && !bo.isModified && Retrato(bo) == bo.retrato)
@@ -114,15 +114,11 @@ namespace QUAVIREX.Lince
                 {
                     cmd.CommandText = GetInsertStatement();
                     CreateInsertParameters(bo, cmd);
-                    bool lido;
                     using (IDataReader dr = cmd.ExecuteReader())
                     {
-                        lido = dr.Read();
-                        if (lido)
+                        if (dr.Read())
                             Le(dr, bo);
                     }
-                    if (!lido)
-                        Carrega(con, bo, null);
                 }
             }
             bo.retrato = Retrato(bo);
@@ -130,7 +126,7 @@ namespace QUAVIREX.Lince
             bo.isModified = false;
         }
 
-        // Reads into bo the row matching its key parameters, valued from partes when given.
+        // Reads into bo the row whose key parameters take the values partes.
         private bool Carrega(IDbConnection con, BusinessObject bo, string[] partes)
         {
             IDbCommand cmd = con.CreateCommand();
@@ -139,8 +135,7 @@ namespace QUAVIREX.Lince
             for (int i = 0; i < cmd.Parameters.Count; i++)
             {
                 IDbDataParameter p = (IDbDataParameter)cmd.Parameters[i];
-                if (partes != null)
-                    p.Value = p.DbType == DbType.Int32 ? (object)int.Parse(partes[i]) : partes[i];
+                p.Value = p.DbType == DbType.Int32 ? (object)int.Parse(partes[i]) : partes[i];
                 string nome = p.ParameterName.TrimStart('@');
                 where += (i == 0 ? "WHERE " : " AND ") + nome + " = @" + nome;
             }
