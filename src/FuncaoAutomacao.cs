@@ -173,6 +173,7 @@ namespace QUAVIREX.NFSe.Business
                 {
                     NFSeQry qry = new NFSeQry();
                     if (String.IsNullOrEmpty(oReimprimir.NumeroNfse)) throw new Exception("Número de NFse não definido.");
+                    qry.empresa = oParam.empresa;
                     qry.numeroNFSe = oReimprimir.NumeroNfse;
                     ArrayList alNFSe = NFSeDAL.Instance.GetInstances(qry, globalManager);
                     if (alNFSe.Count > 0)
@@ -195,6 +196,7 @@ namespace QUAVIREX.NFSe.Business
                 else if (isAbortarEnvio)
                 {
                     LoteQry qry = new LoteQry();
+                    qry.empresa = oParam.empresa;
                     qry.codigoSituacao = ((int)TipoCodigoSituacaoLote.NaoEnviado).ToString();
                     qry.numeroLote = oAbortarEnvio.LoteNum.ToString();
                     ArrayList alLote = LoteDAL.Instance.GetInstances(qry, globalManager);
@@ -474,14 +476,17 @@ namespace QUAVIREX.NFSe.Business
                           }
                           else
                           {
-                              if (File.Exists(oParam.pastaEntrada + "ERRO" +
-                                  ((int)codigoSituacaoRPS).ToString() + "_" + letra))
+                              if (File.Exists(oParam.pastaEntrada + letra))
                               {
-                                  File.Delete(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
-                              }
+                                  if (File.Exists(oParam.pastaEntrada + "ERRO" +
+                                      ((int)codigoSituacaoRPS).ToString() + "_" + letra))
+                                  {
+                                      File.Delete(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                                  }
 
-                              File.Move(oParam.pastaEntrada + letra,
-                                  oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                                  File.Move(oParam.pastaEntrada + letra,
+                                      oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                              }
                               if (codigoSituacaoRPS == TipoCodigoSituacaoRPS.FalhaNoSchemaXML)
                               {
                                   xmlArq.Load(oParam.pastaEntrada + "ERRO8_" + letra);
@@ -509,7 +514,7 @@ namespace QUAVIREX.NFSe.Business
                       }
                       else
                       {
-                          StreamReader sr = File.OpenText(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                          StreamReader sr = File.OpenText(oParam.pastaEntrada + (codigoSituacaoRPS == TipoCodigoSituacaoRPS.RpsJaEnviado ? "" : "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_") + letra);
                           tbRPS.xmlRPS = sr.ReadToEnd();
                           sr.Close();
                       }
@@ -545,20 +550,17 @@ namespace QUAVIREX.NFSe.Business
                   {
                       NFSeServicos.SalvaXML(oParam.pastaSaida + "lote-" + iNumeroDoLote + ".xml", oGerarNfseEnvio);
                   }
-                  NFSeUtils.AssinaXML(oParam.certificado, oParam.pastaSaida + "lote-" + iNumeroDoLote + ".xml", "LoteRps", ".xml", "-ass.xml", oParam.usaWService);
+                  int codigoAssinaturaLote = NFSeUtils.AssinaXML(oParam.certificado, oParam.pastaSaida + "lote-" + iNumeroDoLote + ".xml", "LoteRps", ".xml", "-ass.xml", oParam.usaWService);
                   tbLote = new Lote();
                   tbLote.numeroLote = iNumeroDoLote;
                   tbLote.empresa = oParam.empresa;
                   tbLote.modoComunicacao = Modo;
-                  tbLote.codigoSituacao = TipoCodigoSituacaoLote.NaoEnviado;
+                  tbLote.codigoSituacao = codigoAssinaturaLote == 0 ? TipoCodigoSituacaoLote.NaoEnviado : TipoCodigoSituacaoLote.FalhaValidacao;
                   tbLote.errosValidacaoXML = "";
                   tbLote.xmlRetorno = "";
                   tbLote.protocolo = "";
 
-                  if (File.Exists(oParam.pastaSaida + "lote-" + iNumeroDoLote + "-ass.xml"))
-                  {
-                      xmlArq.Load(oParam.pastaSaida + "lote-" + iNumeroDoLote + "-ass.xml");
-                  }
+                  xmlArq.Load(oParam.pastaSaida + "lote-" + iNumeroDoLote + (codigoAssinaturaLote == 0 ? "-ass.xml" : ".xml"));
 
                   File.Delete(oParam.pastaSaida + "lote-" + iNumeroDoLote + ".xml");
               
@@ -626,7 +628,7 @@ namespace QUAVIREX.NFSe.Business
                 {
                   string ErrosValidacao = NFSeUtils.ValidacaoXML(oParam.pastaSaida+LoteStr, oParam.pastaXSD + NomeArquivoXSD);
                   
-                  if (ErrosValidacao != string.Empty)
+                  if (ErrosValidacao != string.Empty && ErrosValidacao != "NotFound")
                   {
                     CodigoDoResultado = (int)TipoCodigoSituacaoRPS.FalhaNoSchemaXML;
                     DescricaoErros = ErrosValidacao;
@@ -1238,6 +1240,7 @@ namespace QUAVIREX.NFSe.Business
         public void ProcessaLotesPendentes()
         {
             LoteQry qryLote = new LoteQry();
+            qryLote.empresa = oParam.empresa;
             qryLote.codigoSituacao = ((int)TipoCodigoSituacaoLote.Processando).ToString();
             ArrayList ProcessandoLote = LoteDAL.Instance.GetInstances(qryLote, globalManager);
             foreach (Lote tbLote in ProcessandoLote)

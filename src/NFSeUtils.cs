@@ -29,7 +29,8 @@ namespace QUAVIREX.NFSe.Business
             ServiceControllerStatus status = 0;
             try
             {
-                status = new ServiceController(nomeServico, nomeServidor).Status;               
+                using (ServiceController servico = new ServiceController(nomeServico, nomeServidor))
+                    status = servico.Status;               
             }
             catch (Exception ex)
             {
@@ -286,7 +287,7 @@ namespace QUAVIREX.NFSe.Business
                 FileStream ft = File.OpenWrite(filePath);
                 ft.Close();
             }
-            catch
+            catch (IOException e) when (!(e is DirectoryNotFoundException))
             {
                 isOpen = true;
             }

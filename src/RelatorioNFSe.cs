@@ -101,8 +101,8 @@ namespace QUAVIREX.NFSe.Business
         /// </summary>
         private void PrintPage(object sender, System.Drawing.Printing.PrintPageEventArgs ev)
         {
-            Metafile pageImage = new Metafile(m_streams[m_currentPageIndex]);
-            ev.Graphics.DrawImage(pageImage, ev.PageBounds);
+            using (Metafile pageImage = new Metafile(m_streams[m_currentPageIndex]))
+                ev.Graphics.DrawImage(pageImage, ev.PageBounds);
 
             m_currentPageIndex++;
             ev.HasMorePages = (m_currentPageIndex < m_streams.Count);

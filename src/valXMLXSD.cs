@@ -16,6 +16,7 @@ namespace QUAVIREX.NFSe.Business
 
         public string validaXML(string _xml, string _xsd)
         {
+            Resultado = null;
             // Create validating reader
             XmlValidatingReader vr = new XmlValidatingReader(new XmlTextReader(new StreamReader(_xml)));
             try

@@ -3,6 +3,8 @@
  */
 using System;
 using System.IO;
+using System.Threading.Tasks;
+using QUAVIREX.NFSe.Business;
 using QUAVIREX.NFSe.ORMAP;
 using Xunit;
 using Nota = QUAVIREX.NFSe.ORMAP.NFSe;
@@ -26,6 +28,10 @@ namespace QUAVIREX.NFSe.Tests
             Nota nota = EmiteNota();
             string reimprimir = "<Reimprimir><NumeroNfse>" + nota.numeroNFSe + "</NumeroNfse></Reimprimir>";
 
+            string empresa = Param.empresa;
+            Param.empresa = "99888777000166";
+            Assert.Contains("NFSe não encontrada", Comando("o", reimprimir).Message);
+            Param.empresa = empresa;
             Assert.Null(Comando("r", reimprimir));
             Assert.Equal(TipoCodigoSituacaoNFSe.ReimpressaoPendente, Acha(nota).codigoSituacao);
 
@@ -44,6 +50,10 @@ namespace QUAVIREX.NFSe.Tests
             Funcao.CriaEnvelope(1, TipoModoComunicacao.Sincrono);
             string abortar = "<AbortarEnvio><LoteNum>1</LoteNum></AbortarEnvio>";
 
+            string empresa = Param.empresa;
+            Param.empresa = "99888777000166";
+            Assert.Contains("não encontrado", Comando("o", abortar).Message);
+            Param.empresa = empresa;
             Assert.Null(Comando("a", abortar));
             Assert.Equal(TipoCodigoSituacaoLote.AbortadoPelaAutomacao, ((Lote)Lotes()[0]).codigoSituacao);
             Assert.Equal(TipoCodigoSituacaoRPS.AbortadoPelaAutomacao, ((RPS)Rpss()[0]).codigoSituacao);
@@ -64,6 +74,11 @@ namespace QUAVIREX.NFSe.Tests
             Assert.Contains(linhas, l => l.EndsWith(" : Envia Nota"));
             Assert.EndsWith(" : Comando externo (y.cmd): XML inválido.", linhas[linhas.Length - 1]);
             Assert.False(File.Exists(Bin + "J12sem.log"));
+
+            // A log file whose folder is missing is an error, not an endless wait.
+            Task<Exception> semPasta = Task.Run(() => Record.Exception(() => NFSeUtils.AddToFile("linha", true, "semPasta\\J12.log")));
+            Assert.True(semPasta.Wait(10000));
+            Assert.IsType<DirectoryNotFoundException>(semPasta.Result);
         }
     }
 }

@@ -128,6 +128,11 @@ namespace QUAVIREX.NFSe.Tests
             lote.codigoSituacao = TipoCodigoSituacaoLote.Processando;
             lote.protocolo = "protocolo-desconhecido";
             lote.Save(Env);
+            string empresa = Param.empresa;
+            Param.empresa = "99888777000166";
+            Funcao.ProcessaLotesPendentes();
+            Assert.Equal(TipoCodigoSituacaoLote.Processando, ((Lote)Lotes()[0]).codigoSituacao);
+            Param.empresa = empresa;
             Funcao.ProcessaLotesPendentes();
             Assert.Equal(TipoCodigoSituacaoLote.NaoEnviado, ((Lote)Lotes()[0]).codigoSituacao);
         }

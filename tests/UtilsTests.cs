@@ -56,6 +56,12 @@ namespace QUAVIREX.NFSe.Tests
             Assert.Equal(2, Regex.Matches(erros, "Linha:").Count);
             int linha = Array.FindIndex(File.ReadAllLines(Pasta + "lote.xml"), l => l.Contains("<QuantidadeRps>")) + 1;
             Assert.Contains("Linha:" + linha + Environment.NewLine + "\rColuna:", erros);
+
+            // The same validator, asked again about a valid file, reports no old errors.
+            valXMLXSD validador = new valXMLXSD();
+            Assert.Equal(erros, validador.validaXML(Pasta + "lote.xml", Bin + "nfse.xsd"));
+            NFSeServicos.SalvaXML(Pasta + "lote.xml", lote);
+            Assert.Equal("", validador.validaXML(Pasta + "lote.xml", Bin + "nfse.xsd"));
         }
 
         [Fact]
