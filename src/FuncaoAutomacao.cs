@@ -240,9 +240,7 @@ namespace QUAVIREX.NFSe.Business
 
             ListaDeNotasVisualizar = new ArrayList();
             ListaDeNotasProcessar = new ArrayList();
-            
-            char[] OOCharArray = new char[] { ' ', '0' };
-            
+
             if (!Directory.Exists(oParam.pastaEntrada))
             {
                 di = Directory.CreateDirectory(oParam.pastaEntrada);
@@ -262,7 +260,6 @@ namespace QUAVIREX.NFSe.Business
                     {
                         string nomeArquivo = "RPS" + oFile.Name.Substring(3);
                         ListaDeNotasVisualizar.Add(nomeArquivo);
-                        string sChave = nomeArquivo.Replace("RPS", "").Replace(".xml", "");
                         ListaDeNotasProcessar.Add(nomeArquivo);
                     }
                 }
@@ -273,7 +270,7 @@ namespace QUAVIREX.NFSe.Business
         {
           int iNumeroDoLote;
           int i, j;
-          string tmpLote, letra, nomeArquivoOriginal, DescricaoErro;
+          string tmpLote, letra, DescricaoErro;
           char[] OOCharArray = new char[] { ' ', '0' };
           TipoCodigoSituacaoRPS codigoSituacaoRPS;
           RPS tbRPS;
@@ -336,7 +333,6 @@ namespace QUAVIREX.NFSe.Business
                   letra = ListaDeNotasProcessar[i].ToString();
                   string sChave = letra.Replace("RPS", "").Replace(".xml", "");
                   //Inicializa variáveis de controle de novo RPS
-                  nomeArquivoOriginal = ""; // Nome do arquivo original em um RPS que que contiver erros
                   DescricaoErro = ""; //Descrição do erro
                   codigoSituacaoRPS = TipoCodigoSituacaoRPS.Pronto; //Código do erro
                   //Criação de um objeto RPS de ORMAP
@@ -1454,8 +1450,6 @@ namespace QUAVIREX.NFSe.Business
         public void BuscaArquivosCancelamentoNFSe()
         {
             DirectoryInfo di = null;
-            //Cria uma ArrayList para guarda as notas que foram exportadas
-            ArrayList pastaLoteNota = new ArrayList();
             //Verifica se existe a pasga de Entrada, caso não exista a função cria ela
             if (!Directory.Exists(oParam.pastaEntrada))
             {

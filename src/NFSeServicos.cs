@@ -61,8 +61,6 @@ namespace QUAVIREX.NFSe.Business
 		{
 			XmlSerializer serializer = new XmlSerializer(tipoObj);
             MemoryStream ms = new MemoryStream(StringToUTF8ByteArray(XML));
-            XmlTextWriter xtw;
-            xtw = new XmlTextWriter(ms, Encoding.UTF8);
             return serializer.Deserialize(ms);
         }
 		
