@@ -420,7 +420,7 @@ namespace QUAVIREX.NFSe.Business
                                   }
 
                                   AssinaLote("tmp-" + tmpLote, ref CodigoDoResultado, ref DescricaoErro);
-                                  codigoSituacaoRPS = (TipoCodigoSituacaoRPS)Enum.ToObject(typeof(TipoCodigoSituacaoRPS), CodigoDoResultado);
+                                  codigoSituacaoRPS = (TipoCodigoSituacaoRPS)CodigoDoResultado;
                                   if (File.Exists(oParam.pastaSaida + "tmp-" + tmpLote))
                                   {
                                       File.Delete(oParam.pastaSaida + "tmp-" + tmpLote);
@@ -589,7 +589,7 @@ namespace QUAVIREX.NFSe.Business
             {
                 int CodigoDoResultado = NFSeUtils.AssinaXML(oParam.certificado, oParam.pastaEntrada + RPSStr, "InfRps", "\\RPS", "\\assRPS", oParam.usaWService);
 
-                codigoSituacao = (TipoCodigoSituacaoRPS)Enum.ToObject(typeof(TipoCodigoSituacaoRPS), CodigoDoResultado);
+                codigoSituacao = (TipoCodigoSituacaoRPS)CodigoDoResultado;
                 if (codigoSituacao != TipoCodigoSituacaoRPS.Pronto && codigoSituacao != TipoCodigoSituacaoRPS.RpsJaEnviado)
                 {
                     if (File.Exists(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacao).ToString() + "_" + RPSStr))
@@ -672,7 +672,7 @@ namespace QUAVIREX.NFSe.Business
                 if (Modo == TipoModoComunicacao.Assincrona)
                 {
                     #region Corrige Transmissão Lote
-                    if (tbLote.erroEnvio == true)
+                    if (tbLote.erroEnvio)
                     {
                         int cont = 0;
                         RPSQry qryRPSPesq = new RPSQry();
@@ -1394,7 +1394,7 @@ namespace QUAVIREX.NFSe.Business
                         }
                         this.GravaLog(mensagemerro);
                         tbNFSe.erroCancelamento = mensagemerro;
-                        tbNFSe.xmlCancelamentoRetorno = NFSeServicos.GetXML((ListaMensagemRetorno)CancelaNota.Item);
+                        tbNFSe.xmlCancelamentoRetorno = NFSeServicos.GetXML(CancelaNota.Item);
                         tbNFSe.Save(globalManager);
 
                         if (File.Exists(oParam.pastaEntrada + "ass" + arquivoXML))
@@ -1412,7 +1412,7 @@ namespace QUAVIREX.NFSe.Business
                         xmlCompNota.NfseCancelamento = ((RetCancelamento)CancelaNota.Item).NfseCancelamento[0];
                         tbNFSe.xmlNFSe = NFSeServicos.GetXML(xmlCompNota);
                         tbNFSe.codigoSituacao = TipoCodigoSituacaoNFSe.NotaCancelada;
-                        tbNFSe.xmlCancelamentoRetorno = NFSeServicos.GetXML((RetCancelamento)CancelaNota.Item);
+                        tbNFSe.xmlCancelamentoRetorno = NFSeServicos.GetXML(CancelaNota.Item);
                         tbNFSe.Save(globalManager);
 
                         File.Delete(oParam.pastaEntrada + arquivoXML);

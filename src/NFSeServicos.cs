@@ -76,7 +76,6 @@ namespace QUAVIREX.NFSe.Business
 			// the XML declaration rather than a U+FEFF character.
 			XmlTextWriter xmlWriter = new XmlTextWriter(stream, new System.Text.UTF8Encoding(false));
             serializer.Serialize(xmlWriter, objSomeObject, ns);
-            stream = (MemoryStream)xmlWriter.BaseStream;
             byte[] ba = stream.ToArray();
             UTF8Encoding encoding = new UTF8Encoding();
             // File.CreateText overwrites any existing file and writes UTF-8 without a byte order
@@ -98,7 +97,6 @@ namespace QUAVIREX.NFSe.Business
 			XmlSerializer serializer = new XmlSerializer(obj.GetType());
 			XmlTextWriter xmlWriter = new XmlTextWriter(stream, new System.Text.UTF8Encoding(false));
             serializer.Serialize(xmlWriter, obj, ns);
-            stream = (MemoryStream)xmlWriter.BaseStream;
             byte[] ba = stream.ToArray();
             UTF8Encoding encoding = new UTF8Encoding();
             return encoding.GetString(ba);
@@ -248,39 +246,38 @@ namespace QUAVIREX.NFSe.Business
                 }
 
                 // Dispatch compares exact runtime types, so a subclass of a request type matches
-                // none of these branches. The cast to object makes == compare the Type references
-                // directly.
-                if ((object)DADOS.GetType() == typeof(EnviarLoteRpsEnvio))
+                // none of these branches.
+                if (DADOS.GetType() == typeof(EnviarLoteRpsEnvio))
                 {
                     if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.RecepcionarLoteRps(cabecalho, xml);
                     else strRetorno = oProducaoAssinado.RecepcionarLoteRps(cabecalho, xml);
                 }
-                else if ((object)DADOS.GetType() == typeof(GerarNfseEnvio))
+                else if (DADOS.GetType() == typeof(GerarNfseEnvio))
                 {
                     if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.GerarNfse(cabecalho, xml);
                     else strRetorno = oProducaoAssinado.GerarNfse(cabecalho, xml);
                 }
-                else if ((object)DADOS.GetType() == typeof(ConsultarSituacaoLoteRpsEnvio))
+                else if (DADOS.GetType() == typeof(ConsultarSituacaoLoteRpsEnvio))
                 {
                     if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.ConsultarSituacaoLoteRps(cabecalho, xml);
 					else strRetorno = oProducaoAssinado.ConsultarSituacaoLoteRps(cabecalho, xml);
 				}
-                else if ((object)DADOS.GetType() == typeof(ConsultarNfseRpsEnvio))
+                else if (DADOS.GetType() == typeof(ConsultarNfseRpsEnvio))
                 {
                     if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.ConsultarNfsePorRps(cabecalho, xml);
 					else strRetorno = oProducaoAssinado.ConsultarNfsePorRps(cabecalho, xml);
 				}
-                else if ((object)DADOS.GetType() == typeof(ConsultarNfseEnvio))
+                else if (DADOS.GetType() == typeof(ConsultarNfseEnvio))
                 {
                     if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.ConsultarNfse(cabecalho, xml);
                     else strRetorno = oProducaoAssinado.ConsultarNfse(cabecalho, xml);
                 }
-                else if ((object)DADOS.GetType() == typeof(ConsultarLoteRpsEnvio))
+                else if (DADOS.GetType() == typeof(ConsultarLoteRpsEnvio))
                 {
                     if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.ConsultarLoteRps(cabecalho, xml);
                     else strRetorno = oProducaoAssinado.ConsultarLoteRps(cabecalho, xml);
                 }
-				else if ((object)DADOS.GetType() == typeof(CancelarNfseEnvio))
+				else if (DADOS.GetType() == typeof(CancelarNfseEnvio))
                 {
 					if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.CancelarNfse(cabecalho, xml);
 					else strRetorno = oProducaoAssinado.CancelarNfse(cabecalho, xml);

@@ -220,7 +220,7 @@ namespace QUAVIREX.NFSe.Business
                 // section bound below.
                 tcCompNfse oXMLNFSe = (tcCompNfse)NFSeServicos.CarregaXML_STR(oNFSe.xmlNFSe, typeof(tcCompNfse));
 
-                tcInfNfse oInfNFSe = (tcInfNfse)oXMLNFSe.Nfse.InfNfse;
+                tcInfNfse oInfNFSe = oXMLNFSe.Nfse.InfNfse;
 
                 // Each data source needs a collection, so every section is wrapped as a
                 // one-element list or array. The names passed to ReportDataSource must match the
@@ -342,12 +342,12 @@ namespace QUAVIREX.NFSe.Business
                     // empty.
                     dadosComplementaresRelatorio[0].descricaoItemListaServico = "";
                 }
-                dadosComplementaresRelatorio[0].naturezaOperacao = NFSeUtils.ObterDescricao(((TipoNaturezaOperacao)oInfNFSe.NaturezaOperacao));
+                dadosComplementaresRelatorio[0].naturezaOperacao = NFSeUtils.ObterDescricao((TipoNaturezaOperacao)oInfNFSe.NaturezaOperacao);
                 // The numeroNFSe setter splits this value into two parts.
                 dadosComplementaresRelatorio[0].numeroNFSe = oInfNFSe.Numero;
                 if (oInfNFSe.RegimeEspecialTributacaoSpecified)
                 {
-                    dadosComplementaresRelatorio[0].regimeEspecialTributacao = NFSeUtils.ObterDescricao(((TipoRegimeEspecialTributacao)oInfNFSe.RegimeEspecialTributacao));
+                    dadosComplementaresRelatorio[0].regimeEspecialTributacao = NFSeUtils.ObterDescricao((TipoRegimeEspecialTributacao)oInfNFSe.RegimeEspecialTributacao);
                 }
                 else
                 {
