@@ -810,10 +810,9 @@ namespace QUAVIREX.NFSe.Business
                                 }
                                 tbLote.errosValidacaoXML += " | ";
                             }
-                            tcRps[] rps2 = xmlRecepcao.LoteRps.ListaRps;
                             #endregion
 
-                            foreach (tcRps xmlRps in rps2)
+                            foreach (tcRps xmlRps in xmlRecepcao.LoteRps.ListaRps)
                             {
                                 try
                                 {
@@ -852,10 +851,9 @@ namespace QUAVIREX.NFSe.Business
                                 }
                             }
 
-                            tcRps[] rps2 = xmlRecepcao.LoteRps.ListaRps;
                             #endregion
 
-                            foreach (tcRps xmlRps in rps2)
+                            foreach (tcRps xmlRps in xmlRecepcao.LoteRps.ListaRps)
                             {
                                 try
                                 {
@@ -905,8 +903,7 @@ namespace QUAVIREX.NFSe.Business
                         }
                         #endregion
 
-                        tcRps[] rps2 = xmlGerarNota.LoteRps.ListaRps;
-                        foreach (tcRps xmlRps in rps2)
+                        foreach (tcRps xmlRps in xmlGerarNota.LoteRps.ListaRps)
                         {
                             try
                             {
@@ -933,8 +930,7 @@ namespace QUAVIREX.NFSe.Business
                     {
                         tbLote.codigoSituacao = TipoCodigoSituacaoLote.DadosInvalidos;
                         tbLote.errosValidacaoXML = "";
-                        tcRps[] rps2 = xmlGerarNota.LoteRps.ListaRps;
-                        foreach (tcRps xmlRps in rps2)
+                        foreach (tcRps xmlRps in xmlGerarNota.LoteRps.ListaRps)
                         {
                             try
                             {
