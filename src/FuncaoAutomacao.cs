@@ -485,7 +485,7 @@ namespace QUAVIREX.NFSe.Business
                               }
                               if (codigoSituacaoRPS == TipoCodigoSituacaoRPS.FalhaNoSchemaXML)
                               {
-                                  xmlArq.Load(oParam.pastaEntrada + "ERRO8_" + letra);
+                                  xmlArq.Load(oParam.pastaEntrada + "ERRO" + (int)TipoCodigoSituacaoRPS.FalhaNoSchemaXML + "_" + letra);
                                   tbRPS.xmlRPS = xmlArq.OuterXml;
                               }
                               else
@@ -605,12 +605,12 @@ namespace QUAVIREX.NFSe.Business
             {
                 codigoSituacao = TipoCodigoSituacaoRPS.FalhaNaAssinatura;
                 DescricaoErro = "Exceção - " + e.Message;
-                if (File.Exists(oParam.pastaEntrada + "ERRO9_" + RPSStr))
-                    File.Delete(oParam.pastaEntrada + "ERRO9_" + RPSStr);
+                if (File.Exists(oParam.pastaEntrada + "ERRO" + (int)TipoCodigoSituacaoRPS.FalhaNaAssinatura + "_" + RPSStr))
+                    File.Delete(oParam.pastaEntrada + "ERRO" + (int)TipoCodigoSituacaoRPS.FalhaNaAssinatura + "_" + RPSStr);
                 if (File.Exists(oParam.pastaEntrada + "ass" + RPSStr))
                     File.Delete(oParam.pastaEntrada + "ass" + RPSStr);
                 if (File.Exists(oParam.pastaEntrada + RPSStr))
-                    File.Move(oParam.pastaEntrada + RPSStr, oParam.pastaEntrada + "ERRO9_" + RPSStr);
+                    File.Move(oParam.pastaEntrada + RPSStr, oParam.pastaEntrada + "ERRO" + (int)TipoCodigoSituacaoRPS.FalhaNaAssinatura + "_" + RPSStr);
             }
         }
 
@@ -1264,7 +1264,7 @@ namespace QUAVIREX.NFSe.Business
             try
             {
                 NFSeQry tbNFSeQry = new NFSeQry();
-                tbNFSeQry.codigoSituacao = "0";
+                tbNFSeQry.codigoSituacao = ((int)TipoCodigoSituacaoNFSe.NotaCriada).ToString();
                 tbNFSeQry.empresa = oParam.empresa;
                 ArrayList NFSesSemImpressao = NFSeDAL.Instance.GetInstances(tbNFSeQry, globalManager);
                 foreach (QUAVIREX.NFSe.ORMAP.NFSe tbNFSe in NFSesSemImpressao)
@@ -1297,7 +1297,7 @@ namespace QUAVIREX.NFSe.Business
             try
             {
                 NFSeQry tbNFSeQry = new NFSeQry();
-                tbNFSeQry.codigoSituacao = "3";
+                tbNFSeQry.codigoSituacao = ((int)TipoCodigoSituacaoNFSe.ReimpressaoPendente).ToString();
                 tbNFSeQry.empresa = oParam.empresa;
                 ArrayList NFSesParaReimprimir = NFSeDAL.Instance.GetInstances(tbNFSeQry, globalManager);
                 foreach (QUAVIREX.NFSe.ORMAP.NFSe tbNFSe in NFSesParaReimprimir)
@@ -1476,7 +1476,7 @@ namespace QUAVIREX.NFSe.Business
             {
                 NFSeQry tbNFSeQry = new NFSeQry();
                 tbNFSeQry.empresa = oParam.empresa;
-                tbNFSeQry.codigoSituacao = "-2";
+                tbNFSeQry.codigoSituacao = ((int)TipoCodigoSituacaoNFSe.NotaSubstituida).ToString();
                 tbNFSeQry.substituidaPor_Vazio = true;
                 ArrayList NFSesSubstituidas = NFSeDAL.Instance.GetInstances(tbNFSeQry, globalManager);
                 foreach (QUAVIREX.NFSe.ORMAP.NFSe tbNFSe in NFSesSubstituidas)

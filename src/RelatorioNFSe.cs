@@ -351,9 +351,8 @@ namespace QUAVIREX.NFSe.Business
                 }
                 else
                 {
-                    // When no special regime is given, the description of the enum's zero value is
-                    // shown.
-                    dadosComplementaresRelatorio[0].regimeEspecialTributacao = NFSeUtils.ObterDescricao(((TipoRegimeEspecialTributacao)0));
+                    // When no special regime is given, the description of Nenhum is shown.
+                    dadosComplementaresRelatorio[0].regimeEspecialTributacao = NFSeUtils.ObterDescricao(TipoRegimeEspecialTributacao.Nenhum);
                 }
                 rv.LocalReport.DataSources.Add(new ReportDataSource("DadosComplementaresRelatorio", dadosComplementaresRelatorio));
 
