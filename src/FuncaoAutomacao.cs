@@ -270,8 +270,8 @@ namespace QUAVIREX.NFSe.Business
         {
           int iNumeroDoLote;
           int i, j;
-          string tmpLote, letra, DescricaoErro;
-          char[] OOCharArray = new char[] { ' ', '0' };
+          string tmpLote, arquivoRPS, DescricaoErro;
+          char[] trimChars = new char[] { ' ', '0' };
           TipoCodigoSituacaoRPS codigoSituacaoRPS;
           RPS tbRPS;
           Lote tbLote;
@@ -330,15 +330,15 @@ namespace QUAVIREX.NFSe.Business
               for (i = 0; i < QtdeRPSLote; i++)
               {
                   //Recupera a chave que corresponde aos dados do RPS
-                  letra = ListaDeNotasProcessar[i].ToString();
-                  string sChave = letra.Replace("RPS", "").Replace(".xml", "");
+                  arquivoRPS = ListaDeNotasProcessar[i].ToString();
+                  string sChave = arquivoRPS.Replace("RPS", "").Replace(".xml", "");
                   //Inicializa variáveis de controle de novo RPS
                   DescricaoErro = ""; //Descrição do erro
                   codigoSituacaoRPS = TipoCodigoSituacaoRPS.Pronto; //Código do erro
                   //Criação de um objeto RPS de ORMAP
                   tbRPS = new RPS();
-                  tbRPS.numeroRPS = sChave.Substring(0, 15).TrimStart(OOCharArray);
-                  tbRPS.serieRPS = sChave.Substring(15, 5).TrimStart(OOCharArray);
+                  tbRPS.numeroRPS = sChave.Substring(0, 15).TrimStart(trimChars);
+                  tbRPS.serieRPS = sChave.Substring(15, 5).TrimStart(trimChars);
                   tbRPS.empresa = oParam.empresa;
                   tbRPS.numeroLote = iNumeroDoLote;
                   tbRPS.errosValidacaoXML = DescricaoErro;
@@ -348,21 +348,21 @@ namespace QUAVIREX.NFSe.Business
                   #region Carrega o XML do arquivo do RPS
                   try
                   {
-                      tcRPS = (tcRps)NFSeServicos.CarregaXML_HD(oParam.pastaEntrada + letra, typeof(tcRps));
+                      tcRPS = (tcRps)NFSeServicos.CarregaXML_HD(oParam.pastaEntrada + arquivoRPS, typeof(tcRps));
                   }
                   catch
                   {
                       //Caso haja alguma exceção, o status do RPS vira falha
                       codigoSituacaoRPS = TipoCodigoSituacaoRPS.FalhaNoSchemaXML;
                       //Se ainda existir o arquivo guarda o nome dele para colocar em um backup
-                      if (File.Exists(oParam.pastaEntrada + letra))
+                      if (File.Exists(oParam.pastaEntrada + arquivoRPS))
                       {
-                          if (File.Exists(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra))
+                          if (File.Exists(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + arquivoRPS))
                           {
-                              File.Delete(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                              File.Delete(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + arquivoRPS);
                           }
-                          File.Move(oParam.pastaEntrada + letra,
-                              oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                          File.Move(oParam.pastaEntrada + arquivoRPS,
+                              oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + arquivoRPS);
                       }
                   }
                   #endregion
@@ -370,9 +370,9 @@ namespace QUAVIREX.NFSe.Business
                   if (codigoSituacaoRPS == TipoCodigoSituacaoRPS.Pronto)
                   {
                       //Salva a estrutura XML convertida de um arquivo de RPS
-                      NFSeServicos.SalvaXML(oParam.pastaEntrada + letra, tcRPS);
+                      NFSeServicos.SalvaXML(oParam.pastaEntrada + arquivoRPS, tcRPS);
                       //Assina o XML criado
-                      AssinaRPS(letra, ref codigoSituacaoRPS, ref DescricaoErro);
+                      AssinaRPS(arquivoRPS, ref codigoSituacaoRPS, ref DescricaoErro);
 
                       if (codigoSituacaoRPS == TipoCodigoSituacaoRPS.Pronto)
                       {
@@ -380,15 +380,15 @@ namespace QUAVIREX.NFSe.Business
                           //Carrega o XML Assinado
                           try
                           {
-                              oRPSLido = (tcRps)NFSeServicos.CarregaXML_HD(oParam.pastaEntrada + "ass" + letra, typeof(tcRps));
+                              oRPSLido = (tcRps)NFSeServicos.CarregaXML_HD(oParam.pastaEntrada + "ass" + arquivoRPS, typeof(tcRps));
                           }
                           catch
                           {
                               codigoSituacaoRPS = TipoCodigoSituacaoRPS.FalhaNoSchemaXML; //Erro
-                              if (File.Exists(oParam.pastaEntrada + letra))
+                              if (File.Exists(oParam.pastaEntrada + arquivoRPS))
                               {
-                                  File.Move(oParam.pastaEntrada + letra,
-                                      oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                                  File.Move(oParam.pastaEntrada + arquivoRPS,
+                                      oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + arquivoRPS);
                               }
                           }
 
@@ -433,7 +433,7 @@ namespace QUAVIREX.NFSe.Business
                               recibosCriados = true;
                               if ((GetFileSize(oParam.pastaSaida + "tmp-ass-" + tmpLote)) > (oParam.tamMaximoLoteKB * 1024))
                               {
-                                  File.Delete(oParam.pastaEntrada + "ass" + letra);
+                                  File.Delete(oParam.pastaEntrada + "ass" + arquivoRPS);
                                   if (Modo == TipoModoComunicacao.Assincrona)
                                   {
                                       xmlEnvio.LoteRps.ListaRps.SetValue(null, j);
@@ -458,40 +458,40 @@ namespace QUAVIREX.NFSe.Business
                               {
                                   File.Delete(oParam.pastaSaida + "tmp-ass-" + tmpLote);
                               }
-                              if (File.Exists(oParam.pastaEntrada + "ass" + letra))
+                              if (File.Exists(oParam.pastaEntrada + "ass" + arquivoRPS))
                               {
-                                  File.Delete(oParam.pastaEntrada + letra);
+                                  File.Delete(oParam.pastaEntrada + arquivoRPS);
                               }
 
                               tbRPS.errosValidacaoXML = null;
                               //Carrega o RPS assinado do lote
-                              xmlArq.Load(oParam.pastaEntrada + "ass" + letra);
+                              xmlArq.Load(oParam.pastaEntrada + "ass" + arquivoRPS);
                               tbRPS.xmlRPS = xmlArq.OuterXml;
                               tbRPS.numeroLote = iNumeroDoLote;
                               j++;
                           }
                           else
                           {
-                              if (File.Exists(oParam.pastaEntrada + letra))
+                              if (File.Exists(oParam.pastaEntrada + arquivoRPS))
                               {
                                   if (File.Exists(oParam.pastaEntrada + "ERRO" +
-                                      ((int)codigoSituacaoRPS).ToString() + "_" + letra))
+                                      ((int)codigoSituacaoRPS).ToString() + "_" + arquivoRPS))
                                   {
-                                      File.Delete(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                                      File.Delete(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + arquivoRPS);
                                   }
 
-                                  File.Move(oParam.pastaEntrada + letra,
-                                      oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                                  File.Move(oParam.pastaEntrada + arquivoRPS,
+                                      oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + arquivoRPS);
                               }
                               if (codigoSituacaoRPS == TipoCodigoSituacaoRPS.FalhaNoSchemaXML)
                               {
-                                  xmlArq.Load(oParam.pastaEntrada + "ERRO" + (int)TipoCodigoSituacaoRPS.FalhaNoSchemaXML + "_" + letra);
+                                  xmlArq.Load(oParam.pastaEntrada + "ERRO" + (int)TipoCodigoSituacaoRPS.FalhaNoSchemaXML + "_" + arquivoRPS);
                                   tbRPS.xmlRPS = xmlArq.OuterXml;
                               }
                               else
                               {
                                   StreamReader sr = File.OpenText(oParam.pastaEntrada + "ERRO" +
-                                  ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                                  ((int)codigoSituacaoRPS).ToString() + "_" + arquivoRPS);
                                   tbRPS.xmlRPS = sr.ReadToEnd();
                                   sr.Close();
                               }
@@ -510,14 +510,14 @@ namespace QUAVIREX.NFSe.Business
                       }
                       else
                       {
-                          StreamReader sr = File.OpenText(oParam.pastaEntrada + (codigoSituacaoRPS == TipoCodigoSituacaoRPS.RpsJaEnviado ? "" : "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_") + letra);
+                          StreamReader sr = File.OpenText(oParam.pastaEntrada + (codigoSituacaoRPS == TipoCodigoSituacaoRPS.RpsJaEnviado ? "" : "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_") + arquivoRPS);
                           tbRPS.xmlRPS = sr.ReadToEnd();
                           sr.Close();
                       }
                   }
                   else
                   {
-                      StreamReader sr = File.OpenText(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + letra);
+                      StreamReader sr = File.OpenText(oParam.pastaEntrada + "ERRO" + ((int)codigoSituacaoRPS).ToString() + "_" + arquivoRPS);
                       tbRPS.xmlRPS = sr.ReadToEnd();
                       sr.Close();
                   }
@@ -1482,10 +1482,10 @@ namespace QUAVIREX.NFSe.Business
                 foreach (QUAVIREX.NFSe.ORMAP.NFSe tbNFSe in NFSesSubstituidas)
                 {
                     tcCompNfse tcCompNota = (tcCompNfse)NFSeServicos.CarregaXML_STR(tbNFSe.xmlNFSe, typeof(tcCompNfse));
-                    ConsultarNfseResposta NFSe = NFSeServicos.ConsultarNfse(new ConsultarNfseEnvio { Prestador = tcCompNota.Nfse.InfNfse.PrestadorServico.IdentificacaoPrestador, NumeroNfse = tbNFSe.numeroNFSe }, oParam.modoOperacao, oParam);
-                    if (NFSe.Item.GetType() != typeof(ListaMensagemRetorno))
+                    ConsultarNfseResposta resposta = NFSeServicos.ConsultarNfse(new ConsultarNfseEnvio { Prestador = tcCompNota.Nfse.InfNfse.PrestadorServico.IdentificacaoPrestador, NumeroNfse = tbNFSe.numeroNFSe }, oParam.modoOperacao, oParam);
+                    if (resposta.Item.GetType() != typeof(ListaMensagemRetorno))
                     {
-                        tcCompNfse compNota = ((ConsultarNfseRespostaListaNfse)NFSe.Item).CompNfse;
+                        tcCompNfse compNota = ((ConsultarNfseRespostaListaNfse)resposta.Item).CompNfse;
                         tbNFSe.xmlNFSe = NFSeServicos.GetXML(compNota);
                         tbNFSe.substituidaPor = compNota.NfseSubstituicao.SubstituicaoNfse.NfseSubstituidora;
                         tbNFSe.Save(globalManager);

@@ -191,7 +191,7 @@ namespace QUAVIREX.NFSe.Business
         {
             // Both clients are created on every call, but only the one chosen by modoOperacao is
             // configured and called; both are disposed after a successful call.
-            NFSeWSHomol oServicoAssinado = new NFSeWSHomol();
+            NFSeWSHomol oHomologacaoAssinado = new NFSeWSHomol();
             NFSeWSProducao oProducaoAssinado = new NFSeWSProducao();
             // The certificate lookup and the two serializations below run outside the try block,
             // so their exceptions reach the caller unwrapped.
@@ -207,25 +207,25 @@ namespace QUAVIREX.NFSe.Business
             {
                 if (modoOperacao == TipoModoOperacao.moHomologacao)
                 {
-                    oServicoAssinado.ClientCertificates.Clear();
-                    oServicoAssinado.ClientCertificates.Add(oCertificado);
+                    oHomologacaoAssinado.ClientCertificates.Clear();
+                    oHomologacaoAssinado.ClientCertificates.Add(oCertificado);
 
                     if (oParam.prx)
                     {
                         // The second argument sets BypassOnLocal, so local addresses skip the
                         // proxy. The proxy credentials come from the parameter's user, password
                         // and domain.
-                        oServicoAssinado.Proxy = new WebProxy(oParam.prxUrl, true);
-                        oServicoAssinado.Proxy.Credentials = new NetworkCredential(oParam.prxUsr, oParam.prxPsw, oParam.prxDmn);
+                        oHomologacaoAssinado.Proxy = new WebProxy(oParam.prxUrl, true);
+                        oHomologacaoAssinado.Proxy.Credentials = new NetworkCredential(oParam.prxUsr, oParam.prxPsw, oParam.prxDmn);
                     }
                     else
                     {
                         // Without a proxy, the service itself gets the default credentials of the
                         // current security context.
-                        oServicoAssinado.Credentials = CredentialCache.DefaultCredentials;
+                        oHomologacaoAssinado.Credentials = CredentialCache.DefaultCredentials;
                     }
 
-                    oServicoAssinado.Timeout = oParam.timeout;
+                    oHomologacaoAssinado.Timeout = oParam.timeout;
                 }
                 else
                 {
@@ -249,37 +249,37 @@ namespace QUAVIREX.NFSe.Business
                 // none of these branches.
                 if (DADOS.GetType() == typeof(EnviarLoteRpsEnvio))
                 {
-                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.RecepcionarLoteRps(cabecalho, xml);
+                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oHomologacaoAssinado.RecepcionarLoteRps(cabecalho, xml);
                     else strRetorno = oProducaoAssinado.RecepcionarLoteRps(cabecalho, xml);
                 }
                 else if (DADOS.GetType() == typeof(GerarNfseEnvio))
                 {
-                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.GerarNfse(cabecalho, xml);
+                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oHomologacaoAssinado.GerarNfse(cabecalho, xml);
                     else strRetorno = oProducaoAssinado.GerarNfse(cabecalho, xml);
                 }
                 else if (DADOS.GetType() == typeof(ConsultarSituacaoLoteRpsEnvio))
                 {
-                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.ConsultarSituacaoLoteRps(cabecalho, xml);
+                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oHomologacaoAssinado.ConsultarSituacaoLoteRps(cabecalho, xml);
 					else strRetorno = oProducaoAssinado.ConsultarSituacaoLoteRps(cabecalho, xml);
 				}
                 else if (DADOS.GetType() == typeof(ConsultarNfseRpsEnvio))
                 {
-                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.ConsultarNfsePorRps(cabecalho, xml);
+                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oHomologacaoAssinado.ConsultarNfsePorRps(cabecalho, xml);
 					else strRetorno = oProducaoAssinado.ConsultarNfsePorRps(cabecalho, xml);
 				}
                 else if (DADOS.GetType() == typeof(ConsultarNfseEnvio))
                 {
-                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.ConsultarNfse(cabecalho, xml);
+                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oHomologacaoAssinado.ConsultarNfse(cabecalho, xml);
                     else strRetorno = oProducaoAssinado.ConsultarNfse(cabecalho, xml);
                 }
                 else if (DADOS.GetType() == typeof(ConsultarLoteRpsEnvio))
                 {
-                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.ConsultarLoteRps(cabecalho, xml);
+                    if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oHomologacaoAssinado.ConsultarLoteRps(cabecalho, xml);
                     else strRetorno = oProducaoAssinado.ConsultarLoteRps(cabecalho, xml);
                 }
 				else if (DADOS.GetType() == typeof(CancelarNfseEnvio))
                 {
-					if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oServicoAssinado.CancelarNfse(cabecalho, xml);
+					if (modoOperacao == TipoModoOperacao.moHomologacao) strRetorno = oHomologacaoAssinado.CancelarNfse(cabecalho, xml);
 					else strRetorno = oProducaoAssinado.CancelarNfse(cabecalho, xml);
 				}
 				else
@@ -288,7 +288,7 @@ namespace QUAVIREX.NFSe.Business
 					strRetorno = String.Empty;
 				}
 	
-				oServicoAssinado.Dispose();
+				oHomologacaoAssinado.Dispose();
 				oProducaoAssinado.Dispose();
 				// Reset releases the certificate's resources; the certificate is not used again
 				// after this.
@@ -298,7 +298,7 @@ namespace QUAVIREX.NFSe.Business
 			}
 			catch(Exception error)
             {
-                oServicoAssinado = null;
+                oHomologacaoAssinado = null;
                 oProducaoAssinado = null;
                 oCertificado = null;
 
