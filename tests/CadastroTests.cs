@@ -1,5 +1,5 @@
 /*
- * J15 and the lot numbering: the service-item table and LoteDAL.GetMax.
+ * The service-item table and the lot numbering (LoteDAL.GetMax).
  */
 using System;
 using QUAVIREX.NFSe.Business;

@@ -1,5 +1,5 @@
 /*
- * J9, J10: cancellation requests, from a stored note and from CancelaNFSe*.xml files.
+ * Cancellation requests, from a stored note and from CancelaNFSe*.xml files.
  */
 using System.IO;
 using System.Linq;

@@ -1,5 +1,5 @@
 /*
- * J7, J8, J12: command files in pastaEntrada, and what a failure leaves in the log.
+ * Command files in pastaEntrada, and what a failure leaves in the log.
  */
 using System;
 using System.IO;
@@ -64,19 +64,19 @@ namespace QUAVIREX.NFSe.Tests
         public void FalhaDaPassagemVaiParaOLogEParaOArquivo()
         {
             File.WriteAllText(Param.pastaEntrada + "y.cmd", "<Outro/>");
-            File.Delete(Bin + "J12.log");
+            File.Delete(Bin + "Falha.log");
 
-            Funcao.DoOnLoop(true, "J12.log");
+            Funcao.DoOnLoop(true, "Falha.log");
             Funcao.DoOnLoop(false, "J12sem.log");
 
             Assert.Equal(new[] { "Comando externo (y.cmd): XML inválido." }, Logs());
-            string[] linhas = File.ReadAllLines(Bin + "J12.log");
+            string[] linhas = File.ReadAllLines(Bin + "Falha.log");
             Assert.Contains(linhas, l => l.EndsWith(" : Envia Nota"));
             Assert.EndsWith(" : Comando externo (y.cmd): XML inválido.", linhas[linhas.Length - 1]);
             Assert.False(File.Exists(Bin + "J12sem.log"));
 
             // A log file whose folder is missing is an error, not an endless wait.
-            Task<Exception> semPasta = Task.Run(() => Record.Exception(() => NFSeUtils.AddToFile("linha", true, "semPasta\\J12.log")));
+            Task<Exception> semPasta = Task.Run(() => Record.Exception(() => NFSeUtils.AddToFile("linha", true, "semPasta\\Falha.log")));
             Assert.True(semPasta.Wait(10000));
             Assert.IsType<DirectoryNotFoundException>(semPasta.Result);
         }

@@ -1,5 +1,5 @@
 /*
- * J3, J4, J5, J11: lots sent to the prefeitura stand-in and followed until their notes are stored.
+ * Lots sent to the prefeitura stand-in and followed until their notes are stored.
  */
 using System.IO;
 using System.Linq;

@@ -1,5 +1,5 @@
 /*
- * J1, J2: RPS files in pastaEntrada become a signed, validated lot with its rows.
+ * RPS files in pastaEntrada become a signed, validated lot with its rows.
  */
 using System.IO;
 using System.Linq;

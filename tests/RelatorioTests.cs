@@ -1,5 +1,5 @@
 /*
- * J6 and the reprint pass of J7: new notes printed and exported to PDF through Report1.rdlc.
+ * New notes printed and exported to PDF through Report1.rdlc, and the reprint pass.
  */
 using System;
 using System.Diagnostics;

@@ -1,5 +1,5 @@
 /*
- * J16: the service started as a user starts it, stopped by SIGTERM.
+ * The service started as a user starts it, stopped by SIGTERM.
  */
 using System.Diagnostics;
 using System.IO;

@@ -1,5 +1,5 @@
 /*
- * J13, J14: the public web service calls and XML helpers, and the utilities.
+ * The public web service calls and XML helpers, and the utilities.
  */
 using System;
 using System.Collections;
