@@ -132,8 +132,7 @@ namespace QUAVIREX.NFSe.Business
             {
                 TreeXML.Nodes.Clear();
                 TreeXML.Nodes.Add(new TreeNode(xmlDoc.DocumentElement.Name));
-                TreeNode tNode = new TreeNode();
-                tNode = TreeXML.Nodes[0];
+                TreeNode tNode = TreeXML.Nodes[0];
                 AddNode(xmlDoc.DocumentElement, tNode);
                 if (Expande)
                     TreeXML.ExpandAll();
@@ -185,9 +184,7 @@ namespace QUAVIREX.NFSe.Business
                 conteudoXML = NFSeServicos.GetXML(NFSeServicos.CarregaXML_HD(arquivo, typeObjeto));               
 
                 AssinaturaDigital assDigital = new AssinaturaDigital();
-                X509Certificate2 certificado = new X509Certificate2();
-
-                certificado = Certificado.BuscaNome(NomeCertificado, usaWService);
+                X509Certificate2 certificado = Certificado.BuscaNome(NomeCertificado, usaWService);
 
                 int cert = assDigital.Assinar(conteudoXML, SUri, certificado);
 
@@ -214,10 +211,9 @@ namespace QUAVIREX.NFSe.Business
         /// <returns>Certificado selecionado.</returns>
         public static string SelecionaCertificado(bool usaWService)
         {
-            X509Certificate2 cert = new X509Certificate2();
             try
             {
-                cert = Certificado.BuscaNome(string.Empty, usaWService);
+                X509Certificate2 cert = Certificado.BuscaNome(string.Empty, usaWService);
                 return cert.Subject.ToString();
             }
             catch
